@@ -1,0 +1,16 @@
+using Microsoft.SqlServer.Migration.Schema.Contracts.Engine;
+using Microsoft.SqlServer.Migration.Schema.SchemaInfo;
+using System.Collections.Generic;
+
+namespace Microsoft.SqlServer.Migration.Schema.Contracts.Models
+{
+    /// <summary>
+    /// Target side of a migration. It holds the generated script and the results of deploying it.
+    /// </summary>
+    public interface ITargetDatabaseInfo : IDatabaseInfo
+    {
+        string GeneratedSchemaScript { get; set; }
+        List<IScriptDeploymentResult> DeploymentResults { get; set; }
+        string ExternalDomainName { get; set; }
+    }
+}
