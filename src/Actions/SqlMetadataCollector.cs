@@ -3,6 +3,7 @@ using Microsoft.SqlServer.Migration.Schema.Contracts.Engine;
 using Microsoft.SqlServer.Migration.Schema.Contracts.Models;
 using Microsoft.SqlServer.Migration.Schema.ErrorHandling;
 using Microsoft.SqlServer.Migration.Schema.Models;
+using Microsoft.SqlServer.Migration.Schema.SchemaInfo;
 using Microsoft.SqlServer.Migration.Schema.Utils;
 using System;
 using System.Collections.Generic;
@@ -99,6 +100,9 @@ namespace Microsoft.SqlServer.Migration.Schema.Actions
             string serverExternalGroupName = await GetTargetExternalDomainName(targetConnection.SqlConnection, cancellationToken);
             migrationModel.TargetDatabaseInfo = new TargetDatabaseInfo(targetDatabase, targetConnection, serverExternalGroupName);
             migrationModel.TargetDatabaseInfo.SqlConnector = targetConnection;
+
+            migrationModel.SourceServerInfo = new ServerInfo { SqlConnector = sourceConnection, ServerVersion = sourceDatabase.ServerVersion };
+            migrationModel.TargetServerInfo = new TargetServerInfo { SqlConnector = targetConnection, ServerVersion = targetDatabase.ServerVersion };
         }
 
         /// <summary>

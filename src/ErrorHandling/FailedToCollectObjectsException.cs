@@ -9,12 +9,13 @@ namespace Microsoft.SqlServer.Migration.Schema.ErrorHandling
     public class FailedToCollectObjectsException : Exception
     {
         /// <summary>
-        /// The raw message is put into the resource text and also kept as the inner exception. A
-        /// null rawException throws before the base constructor runs.
+        /// The database name and raw message are put into the resource text, and the raw
+        /// exception is also kept as the inner exception. A null rawException throws before the
+        /// base constructor runs.
         /// </summary>
-        public FailedToCollectObjectsException(Exception rawException) : 
+        public FailedToCollectObjectsException(string databaseName, Exception rawException) : 
             base(
-                string.Format(Resources.FailedToCollectObjectsMessage, rawException.Message),
+                string.Format(Resources.FailedToCollectObjectsMessage, databaseName, rawException.Message),
                 rawException)
         {
         }

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using Microsoft.SqlServer.Migration.Schema.Contracts.Models;
 using Microsoft.SqlServer.Migration.Schema.Monitor;
 using Microsoft.SqlServer.Migration.Schema.Contracts.Monitor;
+using Microsoft.SqlServer.Migration.Schema.SchemaInfo;
 
 namespace Microsoft.SqlServer.Migration.Schema.Models
 {
@@ -30,6 +31,9 @@ namespace Microsoft.SqlServer.Migration.Schema.Models
         public SchemaMigrationMonitor Monitor { get; private set; }
 
         public ISchemaMigrationProgressSubscriber Subscriber { get; set; }
+        public ServerInfo SourceServerInfo { get; set; }
+        public TargetServerInfo TargetServerInfo { get; set; }
+        public ValidationResult DatabaseOptionsValidationResult { get; set; }
 
         public SchemaMigrationModel(ISchemaMigrationProgressSubscriber subscriber = null)
         {

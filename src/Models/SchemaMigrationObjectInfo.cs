@@ -17,6 +17,7 @@ namespace Microsoft.SqlServer.Migration.Schema.Models
         public ObjectMigrationEligibility Eligibility { get; set; }
         public bool IsSelectedForMigration { get; set; }
         public bool ExistInTarget { get; set; }
+        public System.Collections.Generic.IList<string> ClusteredIndexColumns { get; set; }
 
         /// <summary>
         /// Names are wrapped in brackets without escaping. For example, SchemaName "dbo" and

@@ -1,5 +1,6 @@
 using Microsoft.SqlServer.Migration.Schema.Contracts.Engine;
 using Microsoft.SqlServer.Migration.Schema.Contracts.Models;
+using Microsoft.SqlServer.Migration.Schema.SchemaInfo;
 using System.Collections.Generic;
 
 namespace Microsoft.SqlServer.Migration.Schema.Models
@@ -31,6 +32,10 @@ namespace Microsoft.SqlServer.Migration.Schema.Models
         /// Optional. It is null when the constructor gets no value.
         /// </summary>
         public string ExternalDomainName { get; set; }
+
+        public ValidationResult DatabaseValidationResult { get; set; }
+
+        public IList<ISchemaMigrationObjectInfo> SchemaObjects { get; set; }
 
         /// <summary>
         /// Initializes a new instance of the <see cref="TargetDatabaseInfo"/> class.

@@ -9,6 +9,8 @@ namespace Microsoft.SqlServer.Migration.Schema.Utils
         BatchCountReceived,
         BatchSeparatorTokenReceived,
         EofReceived,
-        ValidStartDetected
+        ValidStartDetected,
+        BatchComplete,
+        EofNotReceived
     }
 }

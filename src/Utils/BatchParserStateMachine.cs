@@ -264,6 +264,8 @@ namespace Microsoft.SqlServer.Migration.Schema.Utils
                             break;
 
                         case BatchParserState.ValidStartDetected:
+                        case BatchParserState.BatchComplete:
+                        case BatchParserState.EofNotReceived:
                             wasBatchTerminated = this.TransitionFromValidStartState(token, tokenEnd);
                             break;
                     }

@@ -46,7 +46,7 @@ namespace Microsoft.SqlServer.Migration.Schema.Workflows
             var CollectActin = new CollectAllSchemaObjectsAction(
                     sourceConnection: _sourceConnection,
                     targetConnection: _targetConnection,
-                    schemaMigrationModel: _migrationModel,
+                    migrationModel: _migrationModel,
                     logger: _logger,
                     null);
 
@@ -65,7 +65,7 @@ namespace Microsoft.SqlServer.Migration.Schema.Workflows
             var CollectActin = new CollectAllSchemaObjectsAction(
                     sourceConnection: _sourceConnection,
                     targetConnection: _targetConnection,
-                    schemaMigrationModel: _migrationModel,
+                    migrationModel: _migrationModel,
                     logger: _logger,
                     selectedDatabaseObjects);
 
@@ -92,7 +92,7 @@ namespace Microsoft.SqlServer.Migration.Schema.Workflows
             this._migrationModel.TargetDatabaseInfo.GeneratedSchemaScript = tsqlScript;
 
             var deploymentAction = new DeployAllSchemaObjectsAction(
-                    schemaMigrationModel: _migrationModel,
+                    migrationModel: _migrationModel,
                     logger: _logger);
 
             await deploymentAction.ExecuteAsync(cancellationToken);
@@ -126,7 +126,7 @@ namespace Microsoft.SqlServer.Migration.Schema.Workflows
             await GenerateSchemaMigrationScript(cancellationToken);
 
             var deploymentAction = new DeployAllSchemaObjectsAction(
-                schemaMigrationModel: _migrationModel,
+                migrationModel: _migrationModel,
                 logger: _logger);
 
             await deploymentAction.ExecuteAsync(cancellationToken);
@@ -154,7 +154,7 @@ namespace Microsoft.SqlServer.Migration.Schema.Workflows
             await CollectSchemaObjects(selectedDatabaseObjects, cancellationToken);
 
             var generateScriptAction = new GenerateSchemaMigrationScriptAction(
-                    schemaMigrationModel: this._migrationModel,
+                    migrationModel: this._migrationModel,
                     logger: _logger);
             var o = await generateScriptAction.ExecuteAsync(cancellationToken);
             return o;     
@@ -165,7 +165,7 @@ namespace Microsoft.SqlServer.Migration.Schema.Workflows
             await CollectSchemaObjects(cancellationToken);
 
             var generateScriptAction = new GenerateSchemaMigrationScriptAction(
-                    schemaMigrationModel: this._migrationModel,
+                    migrationModel: this._migrationModel,
                     logger: _logger);
             var o = await generateScriptAction.ExecuteAsync(cancellationToken);
             return o;
@@ -182,7 +182,7 @@ namespace Microsoft.SqlServer.Migration.Schema.Workflows
             await GenerateSchemaMigrationScript(selectedDatabaseObjects, cancellationToken);
 
             var deploymentAction = new DeployAllSchemaObjectsAction(
-                schemaMigrationModel: _migrationModel,
+                migrationModel: _migrationModel,
                 logger: _logger);
 
             await deploymentAction.ExecuteAsync(cancellationToken);

@@ -98,6 +98,7 @@ namespace Microsoft.SqlServer.Migration.Schema.Actions.CollectObjects
 
                 // 4: Return objects that need to be migrated
                 MigrationContext.SourceDatabaseInfo.SchemaObjects = collectedObjectsFromSource;
+                MigrationContext.TargetDatabaseInfo.SchemaObjects = targetObjects;
                 // The status is set only after the source list is stored, so observers of the
                 // complete event see the final objects.
                 MigrationContext.Status = MigrationStatus.CollectionCompleted;
@@ -128,7 +129,7 @@ namespace Microsoft.SqlServer.Migration.Schema.Actions.CollectObjects
             {
                 // Any other failure is logged and wrapped, so callers see one exception type for
                 // collection failures.
-                var collectObjectsException = new FailedToCollectObjectsException(ex);
+                var collectObjectsException = new FailedToCollectObjectsException(_sourceConnection?.SqlConnection?.Database, ex);
                 var errorModel = new FailedToCollectObjectsErrorModel(ex, ErrorScope.Database);
                 Logger.Log(errorModel, ErrorLevel.Error, TelemetryScope.SchemaObjectsCollection);
                 throw collectObjectsException;

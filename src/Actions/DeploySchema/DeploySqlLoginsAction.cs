@@ -3,7 +3,6 @@ using Microsoft.SqlServer.Migration.Schema.Contracts.Actions.GenerateSchemaScrip
 using Microsoft.SqlServer.Migration.Schema.Contracts.DeplolySchema;
 using Microsoft.SqlServer.Migration.Schema.Contracts.Engine;
 using Microsoft.SqlServer.Migration.Schema.Contracts.Models;
-using Microsoft.SqlServer.Management.Smo;
 using Microsoft.SqlServer.Migration.Schema.Actions.GenerateSchemaScripts;
 using System;
 using System.Collections.Generic;
@@ -17,6 +16,7 @@ using System.Globalization;
 
 namespace Microsoft.SqlServer.Migration.Schema.Actions.DeploySchema
 {
+    using Microsoft.SqlServer.Management.Smo;
     /// <summary>
     /// Recreates SQL logins on the target with their source SIDs, each with a random password it
     /// must change and left disabled.
@@ -83,7 +83,9 @@ namespace Microsoft.SqlServer.Migration.Schema.Actions.DeploySchema
                         CultureInfo.CurrentCulture,
                         MigrationSchemaResources.CreateLoginCommandText,
                         userMigrationInfo.LoginName,
-                        targetConnection.SqlConnection.DataSource);
+                        "********",
+                        userMigrationInfo.Sid == null ? "NULL" : "0x" + Convert.ToHexString(userMigrationInfo.Sid),
+                        "MUST_CHANGE, DISABLE");
 
                     try
                     {

@@ -1,4 +1,3 @@
-using Microsoft.SqlServer.Management.Smo;
 using Microsoft.SqlServer.Migration.Schema.Contracts.Actions.GenerateSchemaScripts;
 using Microsoft.SqlServer.Migration.Schema.Contracts.Engine;
 using Microsoft.SqlServer.Migration.Schema.Contracts.Models;
@@ -11,6 +10,7 @@ using System.Linq;
 
 namespace Microsoft.SqlServer.Migration.Schema.Actions.GenerateSchemaScripts
 {
+    using Microsoft.SqlServer.Management.Smo;
     /// <summary>
     /// Builds the list of IUserMigrationInfo models by processing the collected objects built using the ISmoDependencyCollector
     /// </summary>

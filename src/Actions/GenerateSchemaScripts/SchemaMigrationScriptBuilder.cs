@@ -179,7 +179,7 @@ namespace Microsoft.SqlServer.Migration.Schema.Actions.GenerateSchemaScripts
                     ITelemetryEvent scriptingObjectIndexesTelemetry = new ScriptingObjectsTelemetryEvent(viewObject.DatabaseObjectFullName, TelemetryScope.Info, null);
                     this._logger.Log(scriptingObjectIndexesTelemetry);
 
-                    StringCollection indexScripts = this._smoScripter.ScriptSqlSmoObjects(view.Indexes.Cast<Index>().ToArray());
+                    StringCollection indexScripts = this._smoScripter.ScriptSqlSmoObjects(view.Indexes.Cast<Microsoft.SqlServer.Management.Smo.Index>().ToArray());
                     foreach (string script in indexScripts)
                     {
                         scriptBuilder.AppendLine(script);
@@ -495,7 +495,7 @@ namespace Microsoft.SqlServer.Migration.Schema.Actions.GenerateSchemaScripts
                         ObjectType = this.ToObjectType(urn.Type),
                         UrnString = urn.ToString(),
                         IsSelectedForMigration = true,
-                        Eligibility = new ObjectMigrationEligibility(isEligible: true, ineligibilityReason: Resources.EligibleMessage)
+                        Eligibility = new ObjectMigrationEligibility(isEligibleForMigration: true, explanation: Resources.EligibleMessage)
                     };
                 }
                 catch

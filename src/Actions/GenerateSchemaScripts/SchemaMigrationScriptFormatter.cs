@@ -22,18 +22,19 @@ namespace Microsoft.SqlServer.Migration.Schema.Actions.GenerateSchemaScripts
 
             // The time uses the local clock and the current culture, so the same run gives
             // different header text on machines with different regional settings.
-            headerComment.AppendLine(string.Format(
+            headerComment.AppendLine(AsComment(string.Format(
                 System.Globalization.CultureInfo.CurrentCulture,
                 Resources.ScriptHeaderFormat,
-                DateTime.Now.ToString(System.Globalization.CultureInfo.CurrentCulture)));
+                typeof(SchemaMigrationScriptFormatter).Assembly.GetName().Name,
+                DateTime.Now.ToString(System.Globalization.CultureInfo.CurrentCulture))));
 
             // Zero or a negative count adds no second line, so an error-free script has only the
             // timestamp line.
             if (numObjectsWithErrors > 0)
-                headerComment.AppendLine(string.Format(
+                headerComment.AppendLine(AsComment(string.Format(
                     System.Globalization.CultureInfo.CurrentCulture,
                     Resources.ScriptHeaderErrorsCountFormat,
-                    numObjectsWithErrors.ToString(System.Globalization.CultureInfo.CurrentCulture)));
+                    numObjectsWithErrors.ToString(System.Globalization.CultureInfo.CurrentCulture))));
 
             return headerComment.ToString();
         }
@@ -69,73 +70,81 @@ namespace Microsoft.SqlServer.Migration.Schema.Actions.GenerateSchemaScripts
         {
             // Only the top-level Message is included; inner exceptions and stack traces do not
             // appear in the script.
-            return string.Format(
+            return AsComment(string.Format(
                 System.Globalization.CultureInfo.CurrentCulture,
                 Resources.ScriptingErrorCommentFormat,
-                scriptingError.Message);
+                scriptingError.GetType().Name,
+                scriptingError.Message));
         }
 
         /// <summary>
-        /// The role name goes into the text as given, with no bracketing or comment-marker
-        /// replacement, unlike object names.
+        /// The role name goes into the text as given, with no bracketing, unlike object names.
         /// </summary>
         public string FormatAddMembersToUserDefinedRoleHeader(string roleName)
         {
-            return string.Format(
+            return AsComment(string.Format(
                 System.Globalization.CultureInfo.CurrentCulture,
                 Resources.AddMembersToUserDefinedRoleScriptHeaderFormat,
                 roleName,
-                DateTime.Now.ToString(System.Globalization.CultureInfo.CurrentCulture));
+                DateTime.Now.ToString(System.Globalization.CultureInfo.CurrentCulture)));
         }
 
         public string FormatAddMemberToFixedDatabaseRolesHeader(string principalName)
         {
-            return string.Format(
+            return AsComment(string.Format(
                 System.Globalization.CultureInfo.CurrentCulture,
                 Resources.AddPrincipalToFixedRolesScriptHeaderFormat,
                 principalName,
-                DateTime.Now.ToString(System.Globalization.CultureInfo.CurrentCulture));
+                DateTime.Now.ToString(System.Globalization.CultureInfo.CurrentCulture)));
         }
 
         public string FormatSetUsersDefaultSchemasHeader()
         {
-            return string.Format(
+            return AsComment(string.Format(
                 System.Globalization.CultureInfo.CurrentCulture,
                 Resources.SetUsersDefaultSchemasHeaderScriptFormat,
-                DateTime.Now.ToString(System.Globalization.CultureInfo.CurrentCulture));
+                DateTime.Now.ToString(System.Globalization.CultureInfo.CurrentCulture)));
         }
 
         public string FormatDatabaseLevelPermissionsHeader()
         {
-            return string.Format(
+            return AsComment(string.Format(
                 System.Globalization.CultureInfo.CurrentCulture,
                 Resources.ScriptDatabaseLevelPermissionsHeaderFormat,
-                DateTime.Now.ToString(System.Globalization.CultureInfo.CurrentCulture));
+                DateTime.Now.ToString(System.Globalization.CultureInfo.CurrentCulture)));
         }
 
         public string FormatDatabaseLevelPermissionsForPrincipalHeader(string principalName)
         {
-            return string.Format(
+            return AsComment(string.Format(
                 System.Globalization.CultureInfo.CurrentCulture,
                 Resources.ScriptDatabaseLevelPermissionsForPrincipalHeaderFormat,
                 principalName,
-                DateTime.Now.ToString(System.Globalization.CultureInfo.CurrentCulture));
+                DateTime.Now.ToString(System.Globalization.CultureInfo.CurrentCulture)));
         }
 
         public string FormatRestoreObjectOwnershipHeader()
         {
-            return string.Format(
+            return AsComment(string.Format(
                 System.Globalization.CultureInfo.CurrentCulture,
                 Resources.ScriptObjectOwnershipHeaderFormat,
-                DateTime.Now.ToString(System.Globalization.CultureInfo.CurrentCulture));
+                DateTime.Now.ToString(System.Globalization.CultureInfo.CurrentCulture)));
         }
 
         public string FormatViewIndexesHeader()
         {
-            return string.Format(
+            return AsComment(string.Format(
                 System.Globalization.CultureInfo.CurrentCulture,
                 Resources.ScriptViewIndexesHeaderFormat,
-                DateTime.Now.ToString(System.Globalization.CultureInfo.CurrentCulture));
+                DateTime.Now.ToString(System.Globalization.CultureInfo.CurrentCulture)));
+        }
+
+        /// <summary>
+        /// Makes a header or message a T-SQL block comment, so the script stays runnable.
+        /// </summary>
+        private static string AsComment(string text)
+        {
+            return "/* " + text.Replace("/*", "/ *").Replace("*/", "* /") + " */";
         }
     }
 }

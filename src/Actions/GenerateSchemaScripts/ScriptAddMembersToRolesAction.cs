@@ -10,12 +10,10 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.SqlServer.Management.Common;
-using Microsoft.SqlServer.Management.Smo;
 using Microsoft.SqlServer.Migration.Schema.Contracts.Actions.GenerateSchemaScripts;
 using Microsoft.SqlServer.Migration.Schema.Contracts.ErrorHandling;
 using Microsoft.SqlServer.Migration.Schema.Contracts.Engine;
 using Microsoft.SqlServer.Migration.Schema.Contracts.Models;
-using Microsoft.SqlServer.Migration.Schema.Internal.Utils;
 using Microsoft.SqlServer.Migration.Schema.Utils;
 using Microsoft.SqlServer.Migration.Schema.ErrorHandling;
 using Microsoft.SqlServer.Migration.Schema.Telemetry;
@@ -26,6 +24,7 @@ using Microsoft.SqlServer.Migration.Schema.Contracts.Monitor;
 
 namespace Microsoft.SqlServer.Migration.Schema.Actions.GenerateSchemaScripts
 {
+    using Microsoft.SqlServer.Management.Smo;
     /// <summary>
     /// This action generates a script that adds members to user defined roles.
     /// </summary>

@@ -1,11 +1,11 @@
 using System;
 using Microsoft.SqlServer.Management.Common;
-using Microsoft.SqlServer.Management.Smo;
 using Microsoft.SqlServer.Migration.Schema.Contracts.Actions.GenerateSchemaScripts;
 using Microsoft.SqlServer.Migration.Schema.Contracts.Engine;
 
 namespace Microsoft.SqlServer.Migration.Schema.Actions.GenerateSchemaScripts
 {
+    using Microsoft.SqlServer.Management.Smo;
     /// <summary>
     /// This generic SMO object creator instantiates all SMO objects used in SchemaScripting Action
     /// </summary>

@@ -1,4 +1,3 @@
-using Microsoft.SqlServer.Management.Smo;
 using Microsoft.SqlServer.Migration.Schema.Contracts.Actions.GenerateSchemaScripts;
 using Microsoft.SqlServer.Migration.Schema.Contracts.ErrorHandling;
 using Microsoft.SqlServer.Migration.Schema.Contracts.Models;
@@ -14,6 +13,7 @@ using Microsoft.SqlServer.Management.Sdk.Sfc;
 
 namespace Microsoft.SqlServer.Migration.Schema.Actions.GenerateSchemaScripts
 {
+    using Microsoft.SqlServer.Management.Smo;
     /// <summary>
     /// Custom SMO Scripter class which prefetches objects before traversing the dependencies
     /// </summary>

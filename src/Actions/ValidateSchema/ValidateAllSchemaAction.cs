@@ -1,4 +1,5 @@
 using Microsoft.SqlServer.Migration.Schema.Actions.FetchTargetFromSource;
+using Microsoft.SqlServer.Migration.Schema.Contracts.Actions;
 using Microsoft.SqlServer.Migration.Schema.Contracts.Actions.FetchTargetMetadata;
 using Microsoft.SqlServer.Migration.Schema.Contracts.Actions.ValidateSchema;
 using Microsoft.SqlServer.Migration.Schema.Contracts.ErrorHandling;

@@ -33,6 +33,11 @@ namespace Microsoft.SqlServer.Migration.Schema.Contracts.ErrorHandling
         /// <summary>
         /// Represent the deploy schema error.
         /// </summary>
-        DeployingSchemaFailure
+        DeployingSchemaFailure,
+
+        /// <summary>
+        /// Represent the validate schema error.
+        /// </summary>
+        ValidatingSchemaFailure
     }
 }

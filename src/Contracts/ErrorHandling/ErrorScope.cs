@@ -24,7 +24,12 @@ namespace Microsoft.SqlServer.Migration.Schema.Contracts.ErrorHandling
         /// <summary>
         /// file scope
         /// </summary>
-        File
+        File,
+
+        /// <summary>
+        /// every scope at once
+        /// </summary>
+        All
     }
 
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 
 using Microsoft.SqlServer.Migration.Schema.Contracts.Monitor;
 using Microsoft.SqlServer.Migration.Schema.Monitor;
+using Microsoft.SqlServer.Migration.Schema.SchemaInfo;
 
 namespace Microsoft.SqlServer.Migration.Schema.Contracts.Models
 {
@@ -52,6 +53,21 @@ namespace Microsoft.SqlServer.Migration.Schema.Contracts.Models
         /// subscriber for progress monitor
         /// </summary>
         ISchemaMigrationProgressSubscriber Subscriber { get; set; }
+
+        /// <summary>
+        /// source server information
+        /// </summary>
+        ServerInfo SourceServerInfo { get; set; }
+
+        /// <summary>
+        /// target server information, with the result of validating its server objects
+        /// </summary>
+        TargetServerInfo TargetServerInfo { get; set; }
+
+        /// <summary>
+        /// result of comparing the source and target database options
+        /// </summary>
+        ValidationResult DatabaseOptionsValidationResult { get; set; }
     }
 
 }

@@ -50,6 +50,11 @@ namespace Microsoft.SqlServer.Migration.Schema.Contracts.Models
         /// database object exist status in target database
         /// </summary>
         bool ExistInTarget { get; set; }
+
+        /// <summary>
+        /// key columns of the table's clustered index, in key order, where they were read
+        /// </summary>
+        System.Collections.Generic.IList<string> ClusteredIndexColumns { get; set; }
     }
 
 }

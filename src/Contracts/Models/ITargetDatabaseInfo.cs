@@ -12,5 +12,15 @@ namespace Microsoft.SqlServer.Migration.Schema.Contracts.Models
         string GeneratedSchemaScript { get; set; }
         List<IScriptDeploymentResult> DeploymentResults { get; set; }
         string ExternalDomainName { get; set; }
+
+        /// <summary>
+        /// result of checking that the migrated objects exist in the target database
+        /// </summary>
+        ValidationResult DatabaseValidationResult { get; set; }
+
+        /// <summary>
+        /// objects of the target database, as collected before deployment
+        /// </summary>
+        IList<ISchemaMigrationObjectInfo> SchemaObjects { get; set; }
     }
 }

@@ -57,7 +57,12 @@ namespace Microsoft.SqlServer.Migration.Schema.Contracts.Models
         /// <summary>
         /// schema migrated with some errors
         /// </summary>
-        CompletedWithError
+        CompletedWithError,
+
+        /// <summary>
+        /// validating the migrated schema on the target
+        /// </summary>
+        Validating
     }
 
     /// <summary>

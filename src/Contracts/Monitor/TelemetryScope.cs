@@ -66,9 +66,14 @@ namespace Microsoft.SqlServer.Migration.Schema.Contracts.Monitor
         /// <summary>
         /// error scope
         /// </summary>
-        Error
+        Error,
 
         #endregion Message related scope
+
+        /// <summary>
+        /// validating the migrated schema objects
+        /// </summary>
+        SchemaObjectsValidation
     }
 
 }

@@ -1,9 +1,9 @@
-using Microsoft.SqlServer.Management.Smo;
 
 using Microsoft.SqlServer.Migration.Schema.Contracts.Engine;
 
 namespace Microsoft.SqlServer.Migration.Schema.Contracts.Actions.GenerateSchemaScripts
 {
+    using Microsoft.SqlServer.Management.Smo;
     // Remark: Make interface public to provide mocking in Unit Testing
     /// <summary>
     /// Smo Object Creator interface

@@ -2,11 +2,11 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 
 using Microsoft.SqlServer.Management.Sdk.Sfc;
-using Microsoft.SqlServer.Management.Smo;
 using Microsoft.SqlServer.Migration.Schema.Contracts.Monitor;
 
 namespace Microsoft.SqlServer.Migration.Schema.Contracts.Actions.GenerateSchemaScripts
 {
+    using Microsoft.SqlServer.Management.Smo;
     /// <summary>
     /// Smo Scripter interface
     /// </summary>
