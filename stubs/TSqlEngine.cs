@@ -242,13 +242,13 @@ namespace SqlServerStandIn
                 }
                 var column = p.Name();
                 int defStart = p.Position;
-                while (!p.AtEnd && !(p.Depth0(",") || p.Depth0(")")) && !p.Is("CONSTRAINT") && !p.Is("PRIMARY") && !p.Is("REFERENCES") && !p.Is("UNIQUE") && !p.Is("FOREIGN"))
+                while (!p.AtEnd && !(p.IsP(",") || p.IsP(")")) && !p.Is("CONSTRAINT") && !p.Is("PRIMARY") && !p.Is("REFERENCES") && !p.Is("UNIQUE") && !p.Is("FOREIGN"))
                 {
                     p.SkipOne();
                 }
                 string definition = p.Position > defStart ? p.Source.Substring(p.Tokens[defStart].Start, p.Tokens[p.Position - 1].End - p.Tokens[defStart].Start) : "";
                 table.Columns.Add((column, definition));
-                while (!p.AtEnd && !p.Depth0(",") && !p.Depth0(")"))
+                while (!p.AtEnd && !p.IsP(",") && !p.IsP(")"))
                 {
                     AddConstraint(db, table, p, column);
                 }
@@ -701,7 +701,6 @@ namespace SqlServerStandIn
 
         public bool Is(string word) => !AtEnd && Peek.Kind == 'W' && string.Equals(Peek.Text, word, StringComparison.OrdinalIgnoreCase);
         public bool IsP(string punct) => !AtEnd && Peek.Kind == 'P' && Peek.Text == punct;
-        public bool Depth0(string punct) => IsP(punct);
 
         public bool Accept(string word)
         {

@@ -72,7 +72,8 @@ namespace SchemaMigration.Tests
         [Fact]
         public async Task GenerateScript_WritesObjectsInDependencyOrder_ThenPrincipalsPermissionsOwnershipAndViewIndexes()
         {
-            var migration = new StandInMigration(StandInMigration.Shop + "\nCREATE PROCEDURE [Sales].[Secret] WITH ENCRYPTION AS SELECT 1\nGO");
+            var migration = new StandInMigration(StandInMigration.Shop
+                + "\nCREATE PROCEDURE [Sales].[Secret] WITH ENCRYPTION AS SELECT 1\nGO\nCREATE PROCEDURE [Sales].[Legacy] AS EXEC [dbo].[Gone]\nGO");
 
             string script = await migration.Engine.GenerateSchemaMigrationScript(CancellationToken.None);
 
@@ -85,6 +86,7 @@ namespace SchemaMigration.Tests
                 "CREATE FUNCTION [Sales].[Orders]",
                 "CREATE PROCEDURE [Sales].[GetCustomers]",
                 "/* StoredProcedure: [Sales].[Secret] */" + Environment.NewLine + "/* Scripting error for",
+                "CREATE PROCEDURE [Sales].[Legacy] AS EXEC [dbo].[Gone]",
                 "CREATE USER [report_user] FOR LOGIN [report_login]",
                 "CREATE ROLE [Reporting]",
                 "ALTER TABLE [Sales].[Order]  WITH CHECK ADD  CONSTRAINT [FK_Order_Customer]",
@@ -119,16 +121,7 @@ namespace SchemaMigration.Tests
         public async Task Migrate_WithLoginMigration_CreatesEverythingAndTheDisabledLoginWithItsSourceSid()
         {
             var migration = new StandInMigration(StandInMigration.Shop, TargetWithCustomer);
-            SchemaMigrationConfiguration.EnableSqlLoginMigration = true;
-            ISchemaMigrationModel model;
-            try
-            {
-                model = await migration.Engine.MigrateSchemaToTarget(CancellationToken.None);
-            }
-            finally
-            {
-                SchemaMigrationConfiguration.EnableSqlLoginMigration = false;
-            }
+            var model = await migration.MigrateWithLogins();
 
             Assert.Equal(MigrationStatus.Completed, model.Status);
             Assert.Empty(model.Errors);
@@ -233,16 +226,7 @@ namespace SchemaMigration.Tests
         public async Task Validate_ReportsNothingAfterAMigration_AndEachDifferenceOnceTheTargetDrifts()
         {
             var migration = new StandInMigration(StandInMigration.Shop, TargetWithCustomer);
-            SchemaMigrationConfiguration.EnableSqlLoginMigration = true;
-            ISchemaMigrationModel model;
-            try
-            {
-                model = await migration.Engine.MigrateSchemaToTarget(CancellationToken.None);
-            }
-            finally
-            {
-                SchemaMigrationConfiguration.EnableSqlLoginMigration = false;
-            }
+            var model = await migration.MigrateWithLogins();
 
             new ValidateAllSchemaAction(model, null).Execute();
 

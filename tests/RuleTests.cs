@@ -133,16 +133,7 @@ GO");
             var target = migration.Target.Server;
             migration.Target.Execute("CREATE LOGIN [same_name] WITH PASSWORD = 'Other!Pass1', SID = 0x11111111");
             migration.Target.Execute("CREATE LOGIN [other_name] WITH PASSWORD = 'Other!Pass2', SID = 0x05060708");
-            SchemaMigrationConfiguration.EnableSqlLoginMigration = true;
-            ISchemaMigrationModel model;
-            try
-            {
-                model = await migration.Engine.MigrateSchemaToTarget(CancellationToken.None);
-            }
-            finally
-            {
-                SchemaMigrationConfiguration.EnableSqlLoginMigration = false;
-            }
+            var model = await migration.MigrateWithLogins();
 
             var loginResults = model.TargetDatabaseInfo.DeploymentResults.Take(3).ToList();
             Assert.All(loginResults, r => Assert.True(r.ExecutionSucceeded));

@@ -1,4 +1,6 @@
 using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.SqlServer.Migration.Schema.Contracts.Models;
 using Microsoft.SqlServer.Migration.Schema.Contracts.Engine;
 using Microsoft.SqlServer.Migration.Schema.Contracts.Monitor;
 using Microsoft.SqlServer.Migration.Schema.Contracts.Utils;
@@ -79,6 +81,20 @@ GO";
         public ISqlConnector SourceConnector { get; }
         public ISqlConnector TargetConnector { get; }
         public SchemaMigrationEngine Engine { get; }
+
+        /// <summary>Migrates with SQL login migration switched on for this call only.</summary>
+        public async Task<ISchemaMigrationModel> MigrateWithLogins()
+        {
+            SchemaMigrationConfiguration.EnableSqlLoginMigration = true;
+            try
+            {
+                return await Engine.MigrateSchemaToTarget(CancellationToken.None);
+            }
+            finally
+            {
+                SchemaMigrationConfiguration.EnableSqlLoginMigration = false;
+            }
+        }
 
         public static void Run(DatabaseEntry database, string script)
         {
