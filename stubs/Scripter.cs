@@ -16,20 +16,12 @@ namespace Microsoft.SqlServer.Management.Smo
 
     public class ScriptingErrorEventArgs : EventArgs
     {
-        internal ScriptingErrorEventArgs(Urn current, Exception innerException)
-        {
-            Current = current;
-            InnerException = innerException;
-        }
-
-        public Urn Current { get; }
+        internal ScriptingErrorEventArgs(Exception innerException) => InnerException = innerException;
         public Exception InnerException { get; }
     }
 
     public class ProgressReportEventArgs : EventArgs
     {
-        internal ProgressReportEventArgs(Urn current) => Current = current;
-        public Urn Current { get; }
     }
 
     public class ScriptingOptions
@@ -91,7 +83,7 @@ namespace Microsoft.SqlServer.Management.Smo
                 {
                     var error = new InvalidOperationException($"The text of {Quote(module.Entry.Schema, module.Entry.Name)} is encrypted and cannot be scripted.");
                     if (ScriptingError == null || !Options.ContinueScriptingOnError) throw error;
-                    ScriptingError(this, new ScriptingErrorEventArgs(smoObject.Urn, error));
+                    ScriptingError(this, new ScriptingErrorEventArgs(error));
                     continue;
                 }
                 batches.AddRange(ScriptObject(smoObject).ToArray());
@@ -192,7 +184,7 @@ namespace Microsoft.SqlServer.Management.Smo
             {
                 return;
             }
-            DiscoveryProgress?.Invoke(this, new ProgressReportEventArgs(urn));
+            DiscoveryProgress?.Invoke(this, new ProgressReportEventArgs());
             if (urn.Type != "UnresolvedEntity" && Server.GetSmoObject(urn) is ScriptSchemaObjectBase smoObject)
             {
                 var database = smoObject.Database;

@@ -63,7 +63,6 @@ namespace Microsoft.SqlServer.Management.Smo
         }
 
         public T this[string name] => _items.FirstOrDefault(i => _comparer.Equals(i.Name, name));
-        public int Count => _items.Count;
         public IEnumerator<T> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -165,8 +164,6 @@ namespace Microsoft.SqlServer.Management.Smo
 
         internal IndexEntry Entry { get; }
         public ScriptSchemaObjectBase Parent { get; }
-        public bool IsClustered => Entry.Clustered;
-        public bool IsUnique => Entry.Unique;
     }
 
     public class User : SqlSmoObject
@@ -227,12 +224,10 @@ namespace Microsoft.SqlServer.Management.Smo
         {
             LoginType = entry.Type == "U" ? LoginType.WindowsUser : entry.Type == "G" ? LoginType.WindowsGroup : LoginType.SqlLogin;
             Sid = entry.Sid;
-            IsDisabled = entry.Disabled;
         }
 
         public LoginType LoginType { get; set; }
         public byte[] Sid { get; set; }
-        public bool IsDisabled { get; private set; }
 
         /// <summary>Creates the login on its server with CREATE LOGIN, as SMO does.</summary>
         public void Create(string password, LoginCreateOptions options)
@@ -245,7 +240,6 @@ namespace Microsoft.SqlServer.Management.Smo
         public void Disable()
         {
             Run($"ALTER LOGIN [{Name.Replace("]", "]]")}] DISABLE");
-            IsDisabled = true;
         }
 
         private void Run(string statement) => TSqlEngine.Execute(_server.Host.Databases.First(), statement);

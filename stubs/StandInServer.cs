@@ -15,6 +15,7 @@ namespace SqlServerStandIn
 
         public string Name { get; private set; }
         public string ProductVersion { get; private set; }
+        public string ProductLevel { get; set; } = "RTM";
         public string Edition { get; private set; }
         public int EngineEdition { get; private set; }
         public string HostPlatform { get; private set; }
@@ -189,7 +190,7 @@ namespace SqlServerStandIn
         public int Id { get; set; }
         /// <summary>The URN type name: Schema, Table, View, StoredProcedure, UserDefinedFunction, ...</summary>
         public string Kind { get; set; }
-        /// <summary>The sys.objects type code (U, V, P, FN, IF, TF, SN, SO, TR) where there is one.</summary>
+        /// <summary>The sys.objects type code: U, V, P, FN, IF or TF.</summary>
         public string TypeCode { get; set; }
         public string Schema { get; set; }
         public string Name { get; set; }

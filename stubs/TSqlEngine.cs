@@ -158,28 +158,14 @@ namespace SqlServerStandIn
             if (p.Accept("VIEW")) { kind = "View"; code = "V"; }
             else if (p.Accept("PROCEDURE") || p.Accept("PROC")) { kind = "StoredProcedure"; code = "P"; }
             else if (p.Accept("FUNCTION")) { kind = "UserDefinedFunction"; code = "FN"; }
-            else if (p.Accept("SYNONYM")) { kind = "Synonym"; code = "SN"; }
-            else if (p.Accept("SEQUENCE")) { kind = "Sequence"; code = "SO"; }
-            else if (p.Accept("TYPE")) { kind = "UserDefinedDataType"; code = null; }
-            else if (p.Accept("TRIGGER")) { kind = "DdlTrigger"; code = "TR"; }
             else throw p.Syntax();
 
             var name = p.MultiName();
-            var obj = new CatalogObject { Id = NextId(db), Kind = kind, TypeCode = code, Name = name.Last() };
-            if (kind == "DdlTrigger")
-            {
-                p.Expect("ON");
-                if (!p.Accept("DATABASE")) throw p.Syntax();
-                if (db.Objects.Any(o => o.Kind == kind && db.Comparer.Equals(o.Name, obj.Name))) throw Error(2714, $"There is already an object named '{obj.Name}' in the database.");
-            }
-            else
-            {
-                obj.Schema = name.Count > 1 ? name[name.Count - 2] : "dbo";
-                if (db.FindSchema(obj.Schema) == null) throw Error(2760, $"The specified schema name \"{obj.Schema}\" either does not exist or you do not have permission to use it.");
-                if (db.FindObject(obj.Schema, obj.Name) != null) throw Error(2714, $"There is already an object named '{obj.Name}' in the database.");
-            }
-            int body = p.Tokens.FindIndex(p.Position, t => t.Kind == 'W' && (Is(t, "AS") || Is(t, "FOR") || Is(t, "FROM")));
-            if (body < 0 && kind != "Sequence") throw Error(102, "Incorrect syntax near the end of the batch.");
+            var obj = new CatalogObject { Id = NextId(db), Kind = kind, TypeCode = code, Name = name.Last(), Schema = name.Count > 1 ? name[name.Count - 2] : "dbo" };
+            if (db.FindSchema(obj.Schema) == null) throw Error(2760, $"The specified schema name \"{obj.Schema}\" either does not exist or you do not have permission to use it.");
+            if (db.FindObject(obj.Schema, obj.Name) != null) throw Error(2714, $"There is already an object named '{obj.Name}' in the database.");
+            int body = p.Tokens.FindIndex(p.Position, t => Is(t, "AS"));
+            if (body < 0) throw Error(102, "Incorrect syntax near the end of the batch.");
             obj.Encrypted = p.Tokens.Skip(p.Position).Take(Math.Max(0, body - p.Position)).Any(t => Is(t, "ENCRYPTION"));
             if (kind == "UserDefinedFunction")
             {
@@ -187,14 +173,7 @@ namespace SqlServerStandIn
                 var returned = returns >= 0 && returns + 1 < p.Tokens.Count ? p.Tokens[returns + 1] : null;
                 obj.TypeCode = returned == null ? "FN" : Is(returned, "TABLE") ? "IF" : returned.Text.StartsWith("@") ? "TF" : "FN";
             }
-            if (kind == "UserDefinedDataType" && body >= 0 && body + 1 < p.Tokens.Count && Is(p.Tokens[body + 1], "TABLE"))
-            {
-                obj.Kind = "UserDefinedTableType";
-            }
-            if (body >= 0)
-            {
-                CollectReferences(obj, p.Tokens, Is(p.Tokens[body], "FOR") ? body : body + 1);
-            }
+            CollectReferences(obj, p.Tokens, body + 1);
             obj.Text = p.Text(start);
             db.Objects.Add(obj);
         }
@@ -204,7 +183,7 @@ namespace SqlServerStandIn
         {
             for (int k = from; k < tokens.Count; k++)
             {
-                bool afterKeyword = ReferenceKeywords.Any(w => Is(tokens[k], w)) || (k == from && Is(tokens[k], "FOR"));
+                bool afterKeyword = ReferenceKeywords.Any(w => Is(tokens[k], w));
                 int first = afterKeyword ? k + 1 : k;
                 var parts = new List<string>();
                 int j = first;
@@ -414,40 +393,34 @@ namespace SqlServerStandIn
                 string roleName = p.Name();
                 var role = db.FindPrincipal(roleName);
                 if (role == null || role.Type != "R") throw Error(15151, $"Cannot alter the role '{roleName}', because it does not exist or you do not have permission.");
-                bool add = p.Accept("ADD");
-                if (!add) p.Expect("DROP");
+                p.Expect("ADD");
                 p.Expect("MEMBER");
                 string memberName = p.Name();
                 var member = db.FindPrincipal(memberName);
-                if (member == null) throw Error(15151, $"Cannot {(add ? "add" : "drop")} the principal '{memberName}', because it does not exist or you do not have permission.");
-                db.RoleMembers.RemoveAll(m => m.Role == role.Name && m.Member == member.Name);
-                if (add) db.RoleMembers.Add((role.Name, member.Name));
+                if (member == null) throw Error(15151, $"Cannot add the principal '{memberName}', because it does not exist or you do not have permission.");
+                if (!db.RoleMembers.Contains((role.Name, member.Name))) db.RoleMembers.Add((role.Name, member.Name));
             }
             else if (p.Accept("LOGIN"))
             {
                 string name = p.Name();
                 var login = db.Server.FindLogin(name);
                 if (login == null) throw Error(15151, $"Cannot alter the login '{name}', because it does not exist or you do not have permission.");
-                if (p.Accept("DISABLE")) login.Disabled = true;
-                else { p.Expect("ENABLE"); login.Disabled = false; }
+                p.Expect("DISABLE");
+                login.Disabled = true;
             }
             else if (p.Accept("AUTHORIZATION"))
             {
                 p.Expect("ON");
                 var target = Securable(db, p, out string securableClass);
                 p.Expect("TO");
-                string owner = null;
-                if (!(p.Accept("SCHEMA") && p.Accept("OWNER")))
-                {
-                    owner = RequirePrincipal(db, p.Name()).Name;
-                }
+                string owner = RequirePrincipal(db, p.Name()).Name;
                 if (target is CatalogObject obj)
                 {
-                    obj.Owner = owner ?? (obj.Kind == "Schema" ? "dbo" : null);
+                    obj.Owner = owner;
                 }
                 else if (target is Principal principal)
                 {
-                    principal.Owner = owner ?? "dbo";
+                    principal.Owner = owner;
                 }
             }
             else if (p.Accept("TABLE"))
@@ -602,7 +575,7 @@ namespace SqlServerStandIn
                     if (found != null)
                     {
                         table.Rows.Add(found.Name, found.Id, found.CompatibilityLevel, found.Collation, server.Name, server.ProductVersion,
-                            server.Edition, "RTM", server.EngineEdition, server.HostPlatform, (byte)found.State);
+                            server.Edition, server.ProductLevel, server.EngineEdition, server.HostPlatform, (byte)found.State);
                     }
                     return table;
                 }
@@ -662,9 +635,6 @@ namespace SqlServerStandIn
                 {
                     if (obj.Id > 4) rows.Add((obj.Name, null, "SCHEMA"));
                 }
-                else if (obj.Kind == "DdlTrigger") rows.Add((obj.Name, null, "DDL_TRIGGER"));
-                else if (obj.Kind == "UserDefinedDataType") rows.Add((obj.Name, obj.Schema, "TYPE"));
-                else if (obj.Kind == "UserDefinedTableType") rows.Add((obj.Name, obj.Schema, "TABLE_TYPE"));
                 else rows.Add((obj.Name, obj.Schema, obj.TypeCode));
             }
             rows.AddRange(db.Principals.Where(x => x.Id > 4 && !x.IsFixedRole).Select(x => (x.Name, (string)null, x.TypeDesc)));
