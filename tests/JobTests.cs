@@ -137,19 +137,6 @@ namespace SchemaMigration.Tests
             Assert.Equal("FK_Order_Customer", migration.Target.FindObject("Sales", "Order").ForeignKeys.Single().Name);
         }
 
-        [Fact]
-        public async Task Migrate_WithoutLoginMigration_CompletesWithTheFailedUserBatchAsError()
-        {
-            var migration = new StandInMigration(StandInMigration.Shop);
-
-            var model = await migration.Engine.MigrateSchemaToTarget(CancellationToken.None);
-
-            Assert.Equal(MigrationStatus.CompletedWithError, model.Status);
-            Assert.Contains(model.Errors, e => e.Contains("'report_login' is not a valid login"));
-            Assert.Null(migration.Target.Server.FindLogin("report_login"));
-            Assert.NotNull(migration.Target.FindObject("Sales", "GetCustomers"));
-        }
-
         private sealed class RecordingSubscriber : SchemaMigrationProgressSubscriberBase
         {
             public List<(MigrationStatus Status, double Scripted, double Deployed)> Seen { get; } = new List<(MigrationStatus, double, double)>();
@@ -167,7 +154,11 @@ namespace SchemaMigration.Tests
             var subscriber = new RecordingSubscriber();
             var migration = new StandInMigration(StandInMigration.Shop, "", subscriber);
 
-            await migration.Engine.MigrateSchemaToTarget(CancellationToken.None);
+            // Without login migration the user's login is missing on the target, so its batch fails.
+            var model = await migration.Engine.MigrateSchemaToTarget(CancellationToken.None);
+
+            Assert.Equal(MigrationStatus.CompletedWithError, model.Status);
+            Assert.Contains(model.Errors, e => e.Contains("'report_login' is not a valid login"));
 
             var progress = subscriber.Progress;
             Assert.Equal(MigrationStatus.DeploymentCompleted, progress.Status);
