@@ -160,13 +160,10 @@ namespace SqlServerStandIn
             else if (p.Accept("FUNCTION")) { kind = "UserDefinedFunction"; code = "FN"; }
             else throw p.Syntax();
 
-            var name = p.MultiName();
-            var obj = new CatalogObject { Id = NextId(db), Kind = kind, TypeCode = code, Name = name.Last(), Schema = name.Count > 1 ? name[name.Count - 2] : "dbo" };
-            if (db.FindSchema(obj.Schema) == null) throw Error(2760, $"The specified schema name \"{obj.Schema}\" either does not exist or you do not have permission to use it.");
-            if (db.FindObject(obj.Schema, obj.Name) != null) throw Error(2714, $"There is already an object named '{obj.Name}' in the database.");
+            var obj = NewSchemaObject(db, p, kind, code);
             int body = p.Tokens.FindIndex(p.Position, t => Is(t, "AS"));
             if (body < 0) throw Error(102, "Incorrect syntax near the end of the batch.");
-            obj.Encrypted = p.Tokens.Skip(p.Position).Take(Math.Max(0, body - p.Position)).Any(t => Is(t, "ENCRYPTION"));
+            obj.Encrypted = p.Tokens.Skip(p.Position).Take(body - p.Position).Any(t => Is(t, "ENCRYPTION"));
             if (kind == "UserDefinedFunction")
             {
                 int returns = p.Tokens.FindIndex(p.Position, t => Is(t, "RETURNS"));
@@ -176,6 +173,16 @@ namespace SqlServerStandIn
             CollectReferences(obj, p.Tokens, body + 1);
             obj.Text = p.Text(start);
             db.Objects.Add(obj);
+        }
+
+        /// <summary>Reads the [schema.]name of a new object, whose schema must exist and name must be free.</summary>
+        private static CatalogObject NewSchemaObject(DatabaseEntry db, Parser p, string kind, string code)
+        {
+            var name = p.MultiName();
+            var obj = new CatalogObject { Id = NextId(db), Kind = kind, TypeCode = code, Name = name.Last(), Schema = name.Count > 1 ? name[name.Count - 2] : "dbo" };
+            if (db.FindSchema(obj.Schema) == null) throw Error(2760, $"The specified schema name \"{obj.Schema}\" either does not exist or you do not have permission to use it.");
+            if (db.FindObject(obj.Schema, obj.Name) != null) throw Error(2714, $"There is already an object named '{obj.Name}' in the database.");
+            return obj;
         }
 
         /// <summary>Records the names a module's text reads or calls, for dependency order.</summary>
@@ -207,10 +214,7 @@ namespace SqlServerStandIn
 
         private static void CreateTable(DatabaseEntry db, Parser p, int start)
         {
-            var name = p.MultiName();
-            var table = new CatalogObject { Id = NextId(db), Kind = "Table", TypeCode = "U", Name = name.Last(), Schema = name.Count > 1 ? name[name.Count - 2] : "dbo" };
-            if (db.FindSchema(table.Schema) == null) throw Error(2760, $"The specified schema name \"{table.Schema}\" either does not exist or you do not have permission to use it.");
-            if (db.FindObject(table.Schema, table.Name) != null) throw Error(2714, $"There is already an object named '{table.Name}' in the database.");
+            var table = NewSchemaObject(db, p, "Table", "U");
             p.ExpectP("(");
             do
             {
