@@ -40,7 +40,7 @@ Console.WriteLine("== Migration");
 var model = await engine.MigrateSchemaToTarget(CancellationToken.None);
 foreach (var result in model.TargetDatabaseInfo.DeploymentResults)
 {
-    Console.WriteLine($"{(result.ExecutionSucceeded ? "ok    " : "FAILED")} {result.CommandText.Split('\n')[0].Trim()} -> {result.ResultMessage}");
+    Console.WriteLine($"{(result.ExecutionSucceeded ? "ok    " : "FAILED")} {result.CommandText.Split('\n').Select(l => l.Trim()).First(l => l.Length > 0 && !l.StartsWith("/*"))} -> {result.ResultMessage}");
 }
 Console.WriteLine($"Status: {model.Status}");
 var progress = subscriber.Progress;
