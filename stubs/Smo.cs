@@ -320,8 +320,7 @@ namespace Microsoft.SqlServer.Management.Smo
                     found = parent?.Indexes[name];
                     break;
                 default:
-                    var entry = Entry.Objects.FirstOrDefault(o => string.Equals(o.Kind, urn.Type, StringComparison.OrdinalIgnoreCase)
-                        && Entry.Comparer.Equals(o.Name, name) && (schema == null || Entry.Comparer.Equals(o.Schema, schema)));
+                    var entry = urn.Type == "Schema" ? Entry.FindSchema(name) : Entry.FindObject(schema, name, urn.Type);
                     found = entry == null ? null : Wrap(this, entry);
                     break;
             }
