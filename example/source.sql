@@ -1,5 +1,6 @@
 -- The example's source database: a schema, two tables joined by a foreign key, an indexed view,
 -- a function and a procedure that read them, and a SQL login's user with its roles and rights.
+-- The tests run against it too.
 CREATE SCHEMA [Sales]
 GO
 CREATE TABLE [Sales].[Customer] (

@@ -58,8 +58,8 @@ namespace SchemaMigration.Tests
 
             Assert.Equal(new[]
             {
-                "Schema [Sales]", "Table [Sales].[Customer]", "Table [Sales].[Order]", "View [Sales].[OrderCount]",
-                "UserDefinedFunction [Sales].[Orders]", "StoredProcedure [Sales].[GetCustomers]", "User [report_user]", "DatabaseRole [Reporting]"
+                "Schema [Sales]", "Table [Sales].[Customer]", "Table [Sales].[Order]", "View [Sales].[CustomerTotals]",
+                "UserDefinedFunction [Sales].[CustomerTotal]", "StoredProcedure [Sales].[GetCustomers]", "User [report_user]", "DatabaseRole [Reporting]"
             }, objects.Select(o => $"{o.ObjectType} {o.DatabaseObjectFullName}"));
             Assert.Equal(new[] { "[Sales]", "[Sales].[Customer]" }, objects.Where(o => o.ExistInTarget).Select(o => o.DatabaseObjectFullName));
             Assert.All(objects, o => Assert.Equal(!o.ExistInTarget, o.IsSelectedForMigration && o.Eligibility.IsEligibleForMigration));
@@ -82,8 +82,8 @@ namespace SchemaMigration.Tests
                 "CREATE SCHEMA [Sales]",
                 "CREATE TABLE [Sales].[Customer]",
                 "CREATE TABLE [Sales].[Order]",
-                "CREATE VIEW [Sales].[OrderCount]",
-                "CREATE FUNCTION [Sales].[Orders]",
+                "CREATE VIEW [Sales].[CustomerTotals]",
+                "CREATE FUNCTION [Sales].[CustomerTotal]",
                 "CREATE PROCEDURE [Sales].[GetCustomers]",
                 "/* StoredProcedure: [Sales].[Secret] */" + Environment.NewLine + "/* Scripting error for",
                 "CREATE PROCEDURE [Sales].[Legacy] AS EXEC [dbo].[Gone]",
@@ -95,9 +95,9 @@ namespace SchemaMigration.Tests
                 "ALTER ROLE [db_datareader] ADD MEMBER [report_user]",
                 "GRANT EXECUTE ON SCHEMA::[Sales] TO [Reporting] AS [dbo];",
                 "ALTER AUTHORIZATION ON OBJECT::[Sales].[GetCustomers] TO [report_user];",
-                "CREATE UNIQUE CLUSTERED INDEX [IX_OrderCount] ON [Sales].[OrderCount]");
+                "CREATE UNIQUE CLUSTERED INDEX [IX_CustomerTotals] ON [Sales].[CustomerTotals]");
             // The view's index is written once, after everything else, and not with the view.
-            Assert.Equal(1, script.Split("CREATE UNIQUE CLUSTERED INDEX [IX_OrderCount]").Length - 1);
+            Assert.Equal(1, script.Split("CREATE UNIQUE CLUSTERED INDEX [IX_CustomerTotals]").Length - 1);
         }
 
         [Fact]
@@ -133,7 +133,7 @@ namespace SchemaMigration.Tests
             Assert.Equal("report_user", migration.Target.FindObject("Sales", "GetCustomers").Owner);
             Assert.Contains(("Reporting", "report_user"), migration.Target.RoleMembers);
             Assert.Contains(("db_datareader", "report_user"), migration.Target.RoleMembers);
-            Assert.Single(migration.Target.FindObject("Sales", "OrderCount").Indexes);
+            Assert.Single(migration.Target.FindObject("Sales", "CustomerTotals").Indexes);
             Assert.Equal("FK_Order_Customer", migration.Target.FindObject("Sales", "Order").ForeignKeys.Single().Name);
         }
 
@@ -229,12 +229,12 @@ namespace SchemaMigration.Tests
             Assert.Equal(new[] { "CustomerId" }, customer.ClusteredIndexColumns);
 
             migration.Target.Server.Logins.RemoveAll(l => l.Name == "report_login");
-            migration.Target.Objects.Remove(migration.Target.FindObject("Sales", "OrderCount"));
+            migration.Target.Objects.Remove(migration.Target.FindObject("Sales", "CustomerTotals"));
             migration.Target.CompatibilityLevel = 140;
             new ValidateAllSchemaAction(model, null).Execute();
 
             Assert.Equal(new[] { "Login [report_login] of user [report_user] does not exist on the target server." }, model.TargetServerInfo.ServerValidationResult.Messages);
-            Assert.Equal(new[] { "View [Sales].[OrderCount] of database Shop does not exist in the target database." }, model.TargetDatabaseInfo.DatabaseValidationResult.Messages);
+            Assert.Equal(new[] { "View [Sales].[CustomerTotals] of database Shop does not exist in the target database." }, model.TargetDatabaseInfo.DatabaseValidationResult.Messages);
             Assert.Equal(new[] { "Compatibility level differs: source Version150, target Version140." }, model.DatabaseOptionsValidationResult.Messages);
         }
     }

@@ -49,7 +49,7 @@ namespace SchemaMigration.Tests
 
             var objects = await migration.Engine.CollectSchemaObjects(selection, CancellationToken.None);
 
-            Assert.Equal(new[] { "[Sales].[Order]", "[Sales].[OrderCount]" }, objects.Select(o => o.DatabaseObjectFullName));
+            Assert.Equal(new[] { "[Sales].[Order]", "[Sales].[CustomerTotals]" }, objects.Select(o => o.DatabaseObjectFullName));
         }
 
         [Fact]

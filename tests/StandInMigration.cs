@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.SqlServer.Migration.Schema.Contracts.Models;
@@ -23,42 +25,11 @@ namespace SchemaMigration.Tests
         public const string Password = "Adm1n!Pass";
 
         /// <summary>
-        /// A schema, two tables joined by a foreign key, an indexed view, a function and a
-        /// procedure reading them, and a SQL login's user in a role and in db_datareader.
+        /// The example's source database: a schema, two tables joined by a foreign key, an indexed
+        /// view, a function and a procedure reading them, and a SQL login's user in a role and in
+        /// db_datareader.
         /// </summary>
-        public const string Shop = @"
-CREATE SCHEMA [Sales]
-GO
-CREATE TABLE [Sales].[Customer] ([CustomerId] int NOT NULL, [Name] nvarchar(100) NOT NULL,
-    CONSTRAINT [PK_Customer] PRIMARY KEY CLUSTERED ([CustomerId]))
-GO
-CREATE TABLE [Sales].[Order] ([OrderId] int NOT NULL PRIMARY KEY, [CustomerId] int NOT NULL,
-    CONSTRAINT [FK_Order_Customer] FOREIGN KEY ([CustomerId]) REFERENCES [Sales].[Customer] ([CustomerId]))
-GO
-CREATE VIEW [Sales].[OrderCount] WITH SCHEMABINDING AS
-SELECT o.[CustomerId], COUNT_BIG(*) AS [Orders] FROM [Sales].[Order] AS o GROUP BY o.[CustomerId]
-GO
-CREATE UNIQUE CLUSTERED INDEX [IX_OrderCount] ON [Sales].[OrderCount] ([CustomerId])
-GO
-CREATE FUNCTION [Sales].[Orders] (@CustomerId int) RETURNS bigint AS
-BEGIN RETURN (SELECT [Orders] FROM [Sales].[OrderCount] WHERE [CustomerId] = @CustomerId) END
-GO
-CREATE PROCEDURE [Sales].[GetCustomers] AS SELECT c.[Name], [Sales].[Orders](c.[CustomerId]) FROM [Sales].[Customer] AS c
-GO
-CREATE LOGIN [report_login] WITH PASSWORD = 'Rep0rt!Pass', SID = 0x0A0B0C0D
-GO
-CREATE USER [report_user] FOR LOGIN [report_login] WITH DEFAULT_SCHEMA = [Sales]
-GO
-CREATE ROLE [Reporting]
-GO
-ALTER ROLE [Reporting] ADD MEMBER [report_user]
-GO
-ALTER ROLE [db_datareader] ADD MEMBER [report_user]
-GO
-GRANT EXECUTE ON SCHEMA::[Sales] TO [Reporting]
-GO
-ALTER AUTHORIZATION ON OBJECT::[Sales].[GetCustomers] TO [report_user]
-GO";
+        public static readonly string Shop = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "source.sql"));
 
         private static int _count;
 
