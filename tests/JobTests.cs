@@ -6,11 +6,14 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Microsoft.SqlServer.Migration.Schema.Actions.GenerateSchemaScripts;
 using Microsoft.SqlServer.Migration.Schema.Actions.ValidateSchema;
 using Microsoft.SqlServer.Migration.Schema.Contracts.Models;
 using Microsoft.SqlServer.Migration.Schema.Contracts.Monitor;
 using Microsoft.SqlServer.Migration.Schema.Contracts.Utils;
 using Microsoft.SqlServer.Migration.Schema.ErrorHandling;
+using Microsoft.SqlServer.Migration.Schema.Models;
+using Microsoft.SqlServer.Migration.Schema.Monitor;
 using Xunit;
 
 namespace SchemaMigration.Tests
@@ -98,6 +101,15 @@ namespace SchemaMigration.Tests
                 "CREATE UNIQUE CLUSTERED INDEX [IX_CustomerTotals] ON [Sales].[CustomerTotals]");
             // The view's index is written once, after everything else, and not with the view.
             Assert.Equal(1, script.Split("CREATE UNIQUE CLUSTERED INDEX [IX_CustomerTotals]").Length - 1);
+
+            // A user that is selected but not eligible is never created, so no role gets it as a member.
+            var objects = await migration.Engine.CollectSchemaObjects(CancellationToken.None);
+            objects.Single(o => o.ObjectName == "report_user").Eligibility = new ObjectMigrationEligibility(false, "not eligible");
+            var model = new SchemaMigrationModel();
+            string roles = await new ScriptAddMembersToRolesAction(model, null).ExecuteAsync(migration.SourceConnector, migration.TargetConnector,
+                "Shop", "ShopCloud", null, objects, new ScriptGenerationProgressEvent(model), CancellationToken.None);
+            Assert.Contains("GRANT EXECUTE ON SCHEMA::[Sales] TO [Reporting]", roles);
+            Assert.DoesNotContain("ALTER ROLE [Reporting] ADD MEMBER", roles);
         }
 
         [Fact]

@@ -195,6 +195,12 @@ GO");
             Assert.Throws<AddEdgeException>(() => graph.AddEdge("a", "z"));
             graph.AddEdge("c", "a");
             Assert.Throws<CycleDetectedException>(() => graph.TopologicalSort());
+
+            var ignoreCase = new DirectedGraph<string>(StringComparer.OrdinalIgnoreCase);
+            ignoreCase.AddVertex("a");
+            ignoreCase.AddVertex("b");
+            ignoreCase.AddEdge("a", "B");
+            Assert.Equal(new[] { "a", "b" }, ignoreCase.TopologicalSort(), StringComparer.OrdinalIgnoreCase);
         }
     }
 }

@@ -102,7 +102,7 @@ namespace Microsoft.SqlServer.Migration.Schema.Utils
         public T[] TopologicalSort()
         {
             var sorted = new LinkedList<T>();
-            var marks = new Dictionary<T, TopologicalSortMark>();
+            var marks = new Dictionary<T, TopologicalSortMark>(this.Vertices.Comparer);
             foreach (var vertex in this.Vertices)
             {
                 if (!marks.ContainsKey(vertex))

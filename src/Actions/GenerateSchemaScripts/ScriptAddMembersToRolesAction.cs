@@ -293,9 +293,9 @@ namespace Microsoft.SqlServer.Migration.Schema.Actions.GenerateSchemaScripts
                 foreach (ISchemaMigrationObjectInfo principalInfo in schemaObjects.Where(
                     obj => obj.ObjectType == DatabaseObjectType.User || obj.ObjectType == DatabaseObjectType.DatabaseRole || obj.ObjectType == DatabaseObjectType.ApplicationRole))
                 {
-                    // Selection here ignores eligibility, unlike the role list above. A member
-                    // that is selected but ineligible still counts as migrated.
-                    if (principalInfo.IsSelectedForMigration && !principalsSelectedForMigration.Contains(principalInfo.ObjectName))
+                    // As with the role list above, only a member that is selected and eligible
+                    // counts as migrated.
+                    if (principalInfo.IsSelectedForMigration && principalInfo.Eligibility.IsEligibleForMigration && !principalsSelectedForMigration.Contains(principalInfo.ObjectName))
                     {
                         principalsSelectedForMigration.Add(principalInfo.ObjectName);
                     }
