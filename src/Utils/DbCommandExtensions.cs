@@ -8,7 +8,7 @@ namespace Microsoft.SqlServer.Migration.Schema.Utils
     {
         /// <summary>
         /// Adds a parameter without setting DbType, so the provider infers the type from the value;
-        /// a null value is passed through unchanged.
+        /// a null value is passed as DBNull.
         /// </summary>
         public static DbParameter AddParameter(this DbCommand dbCommand, string name, object value)
         {
@@ -19,7 +19,7 @@ namespace Microsoft.SqlServer.Migration.Schema.Utils
 
             DbParameter parameter = dbCommand.CreateParameter();
 
-            parameter.Value = value;
+            parameter.Value = value ?? DBNull.Value;
             parameter.ParameterName = name;
 
             dbCommand.Parameters.Add(parameter);
@@ -41,7 +41,7 @@ namespace Microsoft.SqlServer.Migration.Schema.Utils
             DbParameter parameter = dbCommand.CreateParameter();
 
             parameter.DbType = valueType;
-            parameter.Value = value;
+            parameter.Value = value ?? DBNull.Value;
             parameter.ParameterName = name;
 
             dbCommand.Parameters.Add(parameter);

@@ -77,6 +77,7 @@ namespace Microsoft.SqlServer.Migration.Schema.Actions.GenerateSchemaScripts
             this._urnsToSchemaObjects = schemaObjects.ToDictionary(obj => new Urn(obj.UrnString), obj => obj);
             StringBuilder scriptBuilder = new StringBuilder();
             this._constraintStatements = new StringCollection();
+            this._numObjectsWithErrors = 0;
 
             // Prefetching loads object metadata once before dependency discovery and scripting.
             // InitializeSmoScripter then turns PrefetchObjects off, so later calls do not fetch it
@@ -329,11 +330,16 @@ namespace Microsoft.SqlServer.Migration.Schema.Actions.GenerateSchemaScripts
                 }
             };
 
-            // The handler is detached after sorting. If GetUrnsSortedByDependency throws, it stays
-            // attached.
+            // The handler is detached after sorting, also when GetUrnsSortedByDependency throws.
             this._smoScripter.DiscoveryProgress += depencyProgressEventHandler;
-            scriptOrderUrns.AddRange(this._smoScripter.GetUrnsSortedByDependency(nonPriorityObjectsUrns).ToList());
-            this._smoScripter.DiscoveryProgress -= depencyProgressEventHandler;
+            try
+            {
+                scriptOrderUrns.AddRange(this._smoScripter.GetUrnsSortedByDependency(nonPriorityObjectsUrns).ToList());
+            }
+            finally
+            {
+                this._smoScripter.DiscoveryProgress -= depencyProgressEventHandler;
+            }
 
             // Objects whose types are not dependency-sorted come after all sorted objects, in
             // input order.
@@ -434,15 +440,22 @@ namespace Microsoft.SqlServer.Migration.Schema.Actions.GenerateSchemaScripts
             // Indexes are switched off while a view is scripted, because view indexes are produced
             // separately by ScriptViewIndexes. They are switched back on after scripting so the
             // next object uses the normal options. If Script throws before that point, the options
-            // stay off for later objects and the handler stays attached.
+            // stay off for later objects; the handler is detached either way.
             if (schemaObject.ObjectType == DatabaseObjectType.View)
             {
                 this.SetScriptorIndexOptions(this._smoScripter, false);
             }
 
             this._smoScripter.ScriptingError += scriptingErrorHandler;
-            StringCollection batches = this._smoScripter.Script(urn);
-            this._smoScripter.ScriptingError -= scriptingErrorHandler;
+            StringCollection batches;
+            try
+            {
+                batches = this._smoScripter.Script(urn);
+            }
+            finally
+            {
+                this._smoScripter.ScriptingError -= scriptingErrorHandler;
+            }
 
             if (encounteredError)
             {
