@@ -46,15 +46,13 @@ namespace Microsoft.SqlServer.Migration.Schema.Engine
         {
             // The script is returned as text and deployed later with DeploySchemaToTarget, which
             // lets callers inspect or edit it in between.
-            string scriptText = await _workFlow.GenerateSchemaMigrationScript(cancellationToken);
-            return scriptText;
+            return await _workFlow.GenerateSchemaMigrationScript(cancellationToken);
         }
 
         /// <inheritdoc/>
         public async Task<string> GenerateSchemaMigrationScript(Dictionary<DatabaseObjectType, SelectedDatabaseObject> selectedDatabaseObjects, CancellationToken cancellationToken)
         {
-            string scriptText = await _workFlow.GenerateSchemaMigrationScript(selectedDatabaseObjects, cancellationToken);
-            return scriptText;
+            return await _workFlow.GenerateSchemaMigrationScript(selectedDatabaseObjects, cancellationToken);
         }
 
         /// <inheritdoc/>

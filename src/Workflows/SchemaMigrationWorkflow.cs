@@ -43,15 +43,14 @@ namespace Microsoft.SqlServer.Migration.Schema.Workflows
         {
             // Passing null as the selection collects every schema object rather than a chosen
             // subset.
-            var CollectActin = new CollectAllSchemaObjectsAction(
+            var collectAction = new CollectAllSchemaObjectsAction(
                     sourceConnection: _sourceConnection,
                     targetConnection: _targetConnection,
                     migrationModel: _migrationModel,
                     logger: _logger,
                     null);
 
-            var output = await CollectActin.ExecuteAsync(cancellationToken);
-            return output;
+            return await collectAction.ExecuteAsync(cancellationToken);
         }
 
         /// <summary>
@@ -62,15 +61,14 @@ namespace Microsoft.SqlServer.Migration.Schema.Workflows
             Dictionary<DatabaseObjectType, SelectedDatabaseObject> selectedDatabaseObjects, 
             CancellationToken cancellationToken)
         {
-            var CollectActin = new CollectAllSchemaObjectsAction(
+            var collectAction = new CollectAllSchemaObjectsAction(
                     sourceConnection: _sourceConnection,
                     targetConnection: _targetConnection,
                     migrationModel: _migrationModel,
                     logger: _logger,
                     selectedDatabaseObjects);
 
-            var output = await CollectActin.ExecuteAsync(cancellationToken);
-            return output;
+            return await collectAction.ExecuteAsync(cancellationToken);
         }
 
         /// <summary>
@@ -156,8 +154,7 @@ namespace Microsoft.SqlServer.Migration.Schema.Workflows
             var generateScriptAction = new GenerateSchemaMigrationScriptAction(
                     migrationModel: this._migrationModel,
                     logger: _logger);
-            var o = await generateScriptAction.ExecuteAsync(cancellationToken);
-            return o;     
+            return await generateScriptAction.ExecuteAsync(cancellationToken);
         }
 
         public async Task<string> GenerateSchemaMigrationScript(CancellationToken cancellationToken)
@@ -167,8 +164,7 @@ namespace Microsoft.SqlServer.Migration.Schema.Workflows
             var generateScriptAction = new GenerateSchemaMigrationScriptAction(
                     migrationModel: this._migrationModel,
                     logger: _logger);
-            var o = await generateScriptAction.ExecuteAsync(cancellationToken);
-            return o;
+            return await generateScriptAction.ExecuteAsync(cancellationToken);
         }
 
         /// <summary>
