@@ -119,9 +119,7 @@ namespace Microsoft.SqlServer.Migration.Schema.Actions
                 // The database is looked up by name, so the connection must already point at the
                 // right database.
                 dbCommand.AddParameter("DbName", connection.Database, DbType.String);
-                var dbInfo = await LoadData(connection, dbCommand, cancellationToken);
-
-                return dbInfo;
+                return await LoadData(connection, dbCommand, cancellationToken);
             }
         }
 
@@ -140,7 +138,7 @@ namespace Microsoft.SqlServer.Migration.Schema.Actions
             {
                 if (await sqlReader.ReadAsync(cancellationToken))
                 {
-                    var queyDatabase = new QueryDatabase()
+                    return new QueryDatabase()
                     {
                         Name = DBNull.Value.Equals(sqlReader["database_name"]) ? null : Convert.ToString(sqlReader["database_name"], CultureInfo.InvariantCulture),
                         ServerDatabaseId = DBNull.Value.Equals(sqlReader["database_id"]) ? null : Convert.ToString(sqlReader["database_id"], CultureInfo.InvariantCulture),
@@ -154,8 +152,6 @@ namespace Microsoft.SqlServer.Migration.Schema.Actions
                         DatabaseState = DBNull.Value.Equals(sqlReader["database_state"]) ? DatabaseState.Unknown : (DatabaseState)Convert.ToByte(sqlReader["database_state"]),
                         EngineEdition = DBNull.Value.Equals(sqlReader["engine_edition"]) ? (short)0 : Convert.ToInt16(sqlReader["engine_edition"])
                     };
-
-                    return queyDatabase;
                 }
             }
 
