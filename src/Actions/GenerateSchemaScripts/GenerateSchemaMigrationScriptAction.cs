@@ -10,7 +10,6 @@ using System.Threading.Tasks;
 using Microsoft.SqlServer.Migration.Schema.Contracts.Actions;
 using Microsoft.SqlServer.Migration.Schema.Contracts.Actions.GenerateSchemaScripts;
 using Microsoft.SqlServer.Migration.Schema.Contracts.Monitor;
-using ErrorContext = Microsoft.SqlServer.Migration.Schema.Contracts.Monitor.TelemetryScope;
 
 namespace Microsoft.SqlServer.Migration.Schema.Actions.GenerateSchemaScripts
 {
@@ -74,12 +73,11 @@ namespace Microsoft.SqlServer.Migration.Schema.Actions.GenerateSchemaScripts
                     this.MigrationContext.SourceDatabaseInfo.SchemaObjects,
                     progressEvent,
                     cancellationToken);
-                var scriptAddMembersToRoleStr_CreateUser = scriptAddMembersToRoleStr;
 
                 // Role and user statements come after the schema objects.
-                if (!string.IsNullOrWhiteSpace(scriptAddMembersToRoleStr_CreateUser))
+                if (!string.IsNullOrWhiteSpace(scriptAddMembersToRoleStr))
                 {
-                    finalScriptBuilder.AppendLine(scriptAddMembersToRoleStr_CreateUser);
+                    finalScriptBuilder.AppendLine(scriptAddMembersToRoleStr);
                 }
 
                 // 3. Script indexed views
@@ -113,7 +111,7 @@ namespace Microsoft.SqlServer.Migration.Schema.Actions.GenerateSchemaScripts
                 // SqlException, not wrapped, so callers can tell connection problems from
                 // scripting failures.
                 var error = new SqlConnectivityErrorModel(ex, ErrorScope.Database);
-                this.Logger.Log(error, ErrorLevel.Error, ErrorContext.SchemaObjectsScripting);
+                this.Logger.Log(error, ErrorLevel.Error, TelemetryScope.SchemaObjectsScripting);
                 throw ex;
             }
             catch (Exception ex)
@@ -124,7 +122,7 @@ namespace Microsoft.SqlServer.Migration.Schema.Actions.GenerateSchemaScripts
                 var errorModel =
                     new FailedToScriptDatabaseObjectsErrorModel(ex, ErrorScope.Database);
 
-                this.Logger.Log(errorModel, ErrorLevel.Error, ErrorContext.SchemaObjectsScripting);
+                this.Logger.Log(errorModel, ErrorLevel.Error, TelemetryScope.SchemaObjectsScripting);
 
                 throw exception;
             }
