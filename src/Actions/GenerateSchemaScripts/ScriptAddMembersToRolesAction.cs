@@ -474,7 +474,7 @@ namespace Microsoft.SqlServer.Migration.Schema.Actions.GenerateSchemaScripts
                                     string.Format(
                                         CultureInfo.InvariantCulture,
                                         AlterRoleAddMemberTemplate,
-                                        QuoteIdentifier(fixedRoleName.ToString()),
+                                        QuoteIdentifier(fixedRoleName),
                                         QuoteIdentifier(memberName));
 
                                 resultScript.AppendLine(alterRoleAddMemberTemplateStatement);
@@ -889,12 +889,12 @@ namespace Microsoft.SqlServer.Migration.Schema.Actions.GenerateSchemaScripts
             // The key joins the statement kind, permission, target and grantee. GRANT and DENY of
             // the same permission to the same principal therefore get different keys, while a
             // repeated identical permission collapses into one entry.
-            string granteePerm = GetStringUnquifier(statement, statement.Principals.First().Identifier);
+            string granteePerm = GetStringUniquifier(statement, statement.Principals.First().Identifier);
             // The grantor key is built from the same statement with the AS principal swapped in.
             // The edge then points from "this statement issued by the grantor" to "this statement
             // issued to the grantee", so a grant the grantor must already hold is scripted before
             // the grant it passes on.
-            string grantor = GetStringUnquifier(statement, statement.AsClause);
+            string grantor = GetStringUniquifier(statement, statement.AsClause);
 
             // The first statement seen for a key wins. Later duplicates only add vertices and
             // edges and are never scripted a second time.
@@ -919,13 +919,13 @@ namespace Microsoft.SqlServer.Migration.Schema.Actions.GenerateSchemaScripts
         }
 
         /// <summary>
-        /// This function will return the string unquifier of a security statement that should be used as the key in the permissionsDictionary and 
+        /// This function will return the string uniquifier of a security statement that should be used as the key in the permissionsDictionary and 
         /// permissionsDependencyGraph
         /// </summary>
         /// <param name="statement">Security Statement</param>
         /// <param name="principal">Principal String for the statement</param>
-        /// <returns>Returns unquifier string.</returns>
-        private string GetStringUnquifier(SecurityStatement statement, Identifier principal)
+        /// <returns>Returns uniquifier string.</returns>
+        private string GetStringUniquifier(SecurityStatement statement, Identifier principal)
         {
             if (statement == null)
             {
