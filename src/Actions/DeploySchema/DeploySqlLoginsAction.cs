@@ -46,7 +46,7 @@ namespace Microsoft.SqlServer.Migration.Schema.Actions.DeploySchema
                 // Names are compared under the target server's case rule, so on a case-insensitive
                 // server "Sa" and "sa" count as the same login.
                 var comparer = targetServer.IsCaseSensitive ? StringComparer.Ordinal : StringComparer.OrdinalIgnoreCase;
-                var existingViewNames = new HashSet<string>(comparer);
+                var existingLoginNames = new HashSet<string>(comparer);
 
                 // SIDs are kept as Base64 strings because byte arrays in a HashSet compare by
                 // reference, not by content.
@@ -59,9 +59,9 @@ namespace Microsoft.SqlServer.Migration.Schema.Actions.DeploySchema
 
                     if (login.LoginType == LoginType.SqlLogin)
                     {
-                        if (!existingViewNames.Contains(login.Name))
+                        if (!existingLoginNames.Contains(login.Name))
                         {
-                            existingViewNames.Add(login.Name);
+                            existingLoginNames.Add(login.Name);
                         }
 
                         if (!sidSet.Contains(GetSidKey(login.Sid)))
@@ -90,7 +90,7 @@ namespace Microsoft.SqlServer.Migration.Schema.Actions.DeploySchema
                     try
                     {
                         // Skip duplicate logins with the same name
-                        if (existingViewNames.Contains(userMigrationInfo.LoginName) || sidSet.Contains(GetSidKey(userMigrationInfo.Sid)))
+                        if (existingLoginNames.Contains(userMigrationInfo.LoginName) || sidSet.Contains(GetSidKey(userMigrationInfo.Sid)))
                         {
                             deploymentResults.Add(new ScriptDeploymentResult
                             {

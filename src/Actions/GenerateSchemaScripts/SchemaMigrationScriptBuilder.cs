@@ -463,8 +463,8 @@ namespace Microsoft.SqlServer.Migration.Schema.Actions.GenerateSchemaScripts
             }
             else
             {
-                ITelemetryEvent openMigrationBlade = new ScriptingObjectsTelemetryEvent(schemaObject.DatabaseObjectFullName, TelemetryScope.Info, null);
-                this._logger.Log(openMigrationBlade);
+                ITelemetryEvent scriptedObjectTelemetry = new ScriptingObjectsTelemetryEvent(schemaObject.DatabaseObjectFullName, TelemetryScope.Info, null);
+                this._logger.Log(scriptedObjectTelemetry);
             }
 
             // Update our script notification
