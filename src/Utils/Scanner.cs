@@ -468,7 +468,7 @@ namespace Microsoft.SqlServer.Migration.Schema.Utils
             {
                 for (int i = 0; i < 10; i++)
                 {
-                    int diff = ((int)source[atomStartIndex + i]).CompareTo((int)int32MaxValueString[i]);
+                    int diff = source[atomStartIndex + i].CompareTo(int32MaxValueString[i]);
                     if (diff > 0)
                     {
                         return true;

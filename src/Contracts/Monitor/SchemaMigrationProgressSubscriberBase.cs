@@ -64,8 +64,8 @@ namespace Microsoft.SqlServer.Migration.Schema.Contracts.Monitor
             this.Progress.Status = evt.MigrationContext.Status;
             this.Progress.ScriptGenerationProgress.StartedOn = DateTimeOffset.Now;
             this.Progress.ScriptGenerationProgress.Status = evt.Status;
-            // Only objects with IsSelectedForMigration true count, so a null flag is excluded.
-            this.Progress.ScriptGenerationProgress.TotalCount = this.Progress.ObjectsCollectionProgress.CollectedObjects.Where(o => o.IsSelectedForMigration == true).Count();
+            // Only objects selected for migration count.
+            this.Progress.ScriptGenerationProgress.TotalCount = this.Progress.ObjectsCollectionProgress.CollectedObjects.Where(o => o.IsSelectedForMigration).Count();
             this.CalculateProgress();
         }
 
