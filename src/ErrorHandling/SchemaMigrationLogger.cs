@@ -113,10 +113,9 @@ namespace Microsoft.SqlServer.Migration.Schema.ErrorHandling
             //Write error log
             if (SchemaMigrationConfiguration.EnableLocalLogging)
             {
-                TraceEventType traceEvenType = TraceEventType.Error;
                 // Error level and scope are ignored; every error is written at Error level with
                 // event id 0.
-                _errorTraceSource.TraceEvent(traceEvenType, 0,
+                _errorTraceSource.TraceEvent(TraceEventType.Error, 0,
                     string.Format(
                         Resources.ErrorLogMessage,
                         error.ErrorID,

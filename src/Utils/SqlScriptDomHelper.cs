@@ -13,12 +13,12 @@ namespace Microsoft.SqlServer.Migration.Schema.Utils
                 throw new ArgumentNullException("fragment");
             }
 
-            string temp;
+            string script;
             // Output always uses the SQL Server 2008 (Sql100) generator, whatever parser produced
             // the fragment.
             SqlScriptGenerator scriptGenerator = new Sql100ScriptGenerator();
-            scriptGenerator.GenerateScript(fragment, out temp);
-            return temp;
+            scriptGenerator.GenerateScript(fragment, out script);
+            return script;
         }
     }
 }

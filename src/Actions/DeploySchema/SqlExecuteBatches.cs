@@ -55,8 +55,6 @@ namespace Microsoft.SqlServer.Migration.Schema.Actions.DeploySchema
                 {
                     onSqlExceptionAction.Invoke(sqlQuery, thrownException);
                 }
-
-                thrownException = null;
             }
         }
     }
