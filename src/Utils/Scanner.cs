@@ -583,7 +583,7 @@ namespace Microsoft.SqlServer.Migration.Schema.Utils
 
         private static bool IsDigit(char c)
         {
-            return IsPNumber(c);
+            return IsAsciiDigit(c);
         }
 
         private static bool IsEOL(char c)
@@ -603,7 +603,7 @@ namespace Microsoft.SqlServer.Migration.Schema.Utils
 
         private static bool IsWhiteSpace(char c)
         {
-            return IsPIgSpace(c);
+            return IsControlOrSpace(c);
         }
 
         private static bool IsTic(char c)
@@ -616,12 +616,12 @@ namespace Microsoft.SqlServer.Migration.Schema.Utils
             return c != '*' && c != '/';
         }
 
-        private static bool IsPIgSpace(char c)
+        private static bool IsControlOrSpace(char c)
         {
             return c <= ' ';
         }
 
-        private static bool IsPNumber(char c)
+        private static bool IsAsciiDigit(char c)
         {
             return c >= '0' && c <= '9';
         }
